@@ -66,7 +66,7 @@ class GHView : Form {
             // exception and exits with code 1.
             Directory.CreateDirectory("work");
             try {
-                DesktopPlacement.Test(); SettingsStore.Test(); FeatureTest(); ProfileMenuTest(); DirectWindow.Test(); RegionPicker.Test(); VideoSizer.Test(); DragMover.Test(); ActionButton.Test();
+                DesktopPlacement.Test(); SettingsStore.Test(); FeatureTest(); ProfileMenuTest(); DirectWindow.Test(); RegionPicker.Test(); VideoSizer.Test(); DragMover.Test(); ActionButton.Test(); Theme.Test(); VideoDetector.Test(); HotkeyTest();
                 // Guards the suffix rule in IsPipTitle: an ordinary Chrome tab title must never
                 // count as a PIP window.
                 if(IsPipTitle("PIP 모드 켜는 방법 - Google Chrome")) throw new Exception("Normal Chrome tab misidentified as PIP");
@@ -441,6 +441,17 @@ class GHView : Form {
             case 3: if(gameMode)EndGameMode();else if(Visible)Hide();else ShowControls(); break;
             }
         } else base.WndProc(ref m);
+    }
+    static void HotkeyTest() {
+        using(GHView ui=new GHView(false))
+        using(Form window=new Form{Size=new Size(400,240)}) {
+            window.Show(); Application.DoEvents(); ui.target=new DirectWindow(window.Handle);
+            Message m=Message.Create(ui.Handle,0x0312,(IntPtr)1,IntPtr.Zero); ui.WndProc(ref m);
+            if(!ui.target.Through) throw new Exception("Hotkey click-through failed");
+            m.WParam=(IntPtr)2; ui.WndProc(ref m); if(!ui.target.Hidden || IsWindowVisible(window.Handle)) throw new Exception("Hotkey hide failed");
+            ui.WndProc(ref m); if(ui.target.Hidden || !IsWindowVisible(window.Handle)) throw new Exception("Hotkey show failed");
+            ui.Disconnect();
+        }
     }
     protected override void OnPaint(PaintEventArgs e) { base.OnPaint(e); using(Pen p=new Pen(Theme.Line)) e.Graphics.DrawRectangle(p,0,0,Width-1,Height-1); }
     void Preview(string directory) {

@@ -185,6 +185,18 @@ internal class PassSwitch : Control
  protected override void OnKeyDown(KeyEventArgs e) { if (e.KeyCode == Keys.Space) { OnClick(EventArgs.Empty); e.Handled = true; } base.OnKeyDown(e); }
 }
 /// <summary>
+/// The rounded card the panel groups its controls on. Children use BackColor Theme.Card.
+/// </summary>
+internal class Surface : Control
+{
+ public Surface() { DoubleBuffered = true; BackColor = Theme.Bg; SetStyle(ControlStyles.ResizeRedraw, true); }
+ protected override void OnPaint(PaintEventArgs e)
+ {
+  e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
+  Theme.Box(e.Graphics, new Rectangle(0, 0, Width - 1, Height - 1), Theme.Card, 12);
+ }
+}
+/// <summary>
 /// Gives menus the theme's card and line colours in place of the default light colours.
 /// </summary>
 internal class DarkMenuColors : ProfessionalColorTable
@@ -269,6 +281,18 @@ internal static class VideoDetector
   }
   catch { }
   return Fallback(window);
+ }
+ public static void Test()
+ {
+  using (Form f = new Form { Size = new Size(800, 600), StartPosition = FormStartPosition.Manual, Location = new Point(100, 100) })
+  {
+   Panel player = new Panel { Text = "video player", Bounds = new Rectangle(40, 60, 640, 360) };
+   f.Controls.Add(player); f.Show(); Application.DoEvents();
+   VideoCandidate found = Detect(f.Handle, f.Bounds);
+   if (!found.Detected || found.Bounds != player.RectangleToScreen(player.ClientRectangle)) throw new Exception("Video player detection failed");
+   player.Dispose(); Application.DoEvents();
+   if (Detect(f.Handle, f.Bounds).Detected) throw new Exception("Detection without a player");
+  }
  }
  public static VideoCandidate Fallback(Rectangle w)
  {
