@@ -454,12 +454,18 @@ class GHView : Form {
         }
     }
     protected override void OnPaint(PaintEventArgs e) { base.OnPaint(e); using(Pen p=new Pen(Theme.Line)) e.Graphics.DrawRectangle(p,0,0,Width-1,Height-1); }
+    /// <summary>
+    /// Mono's DrawToBitmap paints the form without its controls, so the shown panel is copied from
+    /// the screen after a repaint. Mono's Invalidate(true) reaches only direct children, so each
+    /// card invalidates its own.
+    /// </summary>
+    void Snapshot(Bitmap b) { foreach(Control c in Controls) c.Invalidate(true); Application.DoEvents(); using(Graphics g=Graphics.FromImage(b)) g.CopyFromScreen(Location,Point.Empty,Size); }
     void Preview(string directory) {
         previewMode=true; ShowInTaskbar=false; Directory.CreateDirectory(directory); Show(); Application.DoEvents(); IntPtr handle=Handle;
-        using(Bitmap b=new Bitmap(Width,Height)) { DrawToBitmap(b,ClientRectangle); b.Save(Path.Combine(directory,"GHView-preview.png")); }
+        using(Bitmap b=new Bitmap(Width,Height)) { Snapshot(b); b.Save(Path.Combine(directory,"GHView-preview.png")); }
         info.Text="[LIVE] 오늘의 영상 — YouTube - Chrome"; connectButton.Text="변경";
         regionButton.Enabled=moveButton.Enabled=sizeButton.Enabled=alpha.Enabled=pass.Enabled=gameButton.Enabled=true; updating=true; alpha.Value=72; updating=false; pass.Checked=true; footer.Text="●  클릭 통과 중"; footer.ForeColor=Theme.Accent;
-        using(Bitmap b=new Bitmap(Width,Height)) { DrawToBitmap(b,ClientRectangle); b.Save(Path.Combine(directory,"GHView-connected.png")); }
+        using(Bitmap b=new Bitmap(Width,Height)) { Snapshot(b); b.Save(Path.Combine(directory,"GHView-connected.png")); }
     }
     protected override void Dispose(bool disposing) {
         if(disposing) {
@@ -604,9 +610,10 @@ class GHView : Form {
                 if(app.preferences.ActiveName!=(attempt%2==0?"기본":"테스트")) throw new Exception("Profile menu selection failed");
             }
             // Index 7 is the profile submenu in BuildMenu's order. Four items means two profiles,
-            // a separator and the manage entry.
-            ToolStripMenuItem tray=(ToolStripMenuItem)app.trayMenu.Items[7]; tray.ShowDropDown(); Application.DoEvents();
-            if(tray.DropDownItems.Count!=4) throw new Exception("Tray profile menu missing"); tray.HideDropDown();
+            // a separator and the manage entry. The tray menu is opened first, as a user does, since
+            // Mono places a submenu from its open parent.
+            app.trayMenu.Show(app,Point.Empty); ToolStripMenuItem tray=(ToolStripMenuItem)app.trayMenu.Items[7]; tray.ShowDropDown(); Application.DoEvents();
+            if(tray.DropDownItems.Count!=4) throw new Exception("Tray profile menu missing"); tray.HideDropDown(); app.trayMenu.Close();
             app.Close();
         }
     }
