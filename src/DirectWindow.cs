@@ -394,6 +394,7 @@ internal sealed class DirectWindow : IDisposable {
             if ((GetWindowLong(hwnd, -20) & (Layered | Transparent)) != (beforeStyle & (Layered | Transparent)))
                 throw new Exception("Restore style failed");
             if (IsWindowVisible(hwnd) != wasVisible) throw new Exception("Restore visibility failed");
+            Application.DoEvents();
             if (f.Bounds != before) throw new Exception("Restore bounds failed: " + f.Bounds + " vs " + before);
         }
     }

@@ -65,6 +65,10 @@ internal class ActionButton : Control, IButtonControl
  protected override void OnGotFocus(EventArgs e) { Invalidate(); base.OnGotFocus(e); }
  protected override void OnEnabledChanged(EventArgs e) { pressed = false; hover = false; Invalidate(); base.OnEnabledChanged(e); }
  /// <summary>
+ /// The text is painted here, so a new one (a profile name, a game mode state) repaints at once.
+ /// </summary>
+ protected override void OnTextChanged(EventArgs e) { Invalidate(); base.OnTextChanged(e); }
+ /// <summary>
  /// Clearing to BackColor leaves the corners outside the rounded box in that colour. Test checks
  /// this at pixel (0,0).
  /// </summary>
