@@ -37,11 +37,7 @@ namespace System.Windows.Automation
 
  public sealed class PropertyCondition : Condition
  {
-  public PropertyCondition(AutomationProperty property, object value)
-  {
-   if (property == null) throw new ArgumentNullException("property");
-   Property = property; Value = value;
-  }
+  public PropertyCondition(AutomationProperty property, object value) { Property = property; Value = value; }
   public AutomationProperty Property { get; private set; }
   public object Value { get; private set; }
   internal override bool Matches(AutomationElement element) { return Equals(element.GetValue(Property), Value); }
@@ -50,11 +46,7 @@ namespace System.Windows.Automation
  public sealed class OrCondition : Condition
  {
   readonly Condition[] conditions;
-  public OrCondition(params Condition[] conditions)
-  {
-   if (conditions == null || Array.IndexOf(conditions, null) >= 0) throw new ArgumentNullException("conditions");
-   this.conditions = (Condition[])conditions.Clone();
-  }
+  public OrCondition(params Condition[] conditions) { this.conditions = conditions; }
   internal override bool Matches(AutomationElement element) { return Array.Exists(conditions, c => c.Matches(element)); }
  }
 
@@ -72,11 +64,7 @@ namespace System.Windows.Automation
   readonly IntPtr window;
   AutomationElement(IntPtr window) { this.window = window; }
 
-  public static AutomationElement FromHandle(IntPtr hwnd)
-  {
-   if (hwnd == IntPtr.Zero) throw new ArgumentException("The handle is zero.", "hwnd");
-   return new AutomationElement(hwnd);
-  }
+  public static AutomationElement FromHandle(IntPtr hwnd) { return new AutomationElement(hwnd); }
 
   // Every element that FindAll returns is a child window, so a Pane.
   internal object GetValue(AutomationProperty property) { return property == ControlTypeProperty ? ControlType.Pane : null; }
@@ -85,7 +73,6 @@ namespace System.Windows.Automation
   // XQueryTree lists them. A window destroyed meanwhile just ends its branch.
   public AutomationElementCollection FindAll(TreeScope scope, Condition condition)
   {
-   if (condition == null) throw new ArgumentNullException("condition");
    var found = new List<AutomationElement>();
    X.Run(d => { Walk(d, window, condition, found); return 0; });
    return new AutomationElementCollection(found);

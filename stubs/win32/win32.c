@@ -497,9 +497,7 @@ static void *hotkey_loop(void *arg) {
 }
 
 BOOL RegisterHotKey(HWND h, int id, unsigned mods, unsigned vk) {
-    KeySym sym = vk >= 112 && vk <= 135 ? XK_F1 + (vk - 112)
-               : vk >= 'A' && vk <= 'Z' ? XK_a + (vk - 'A')
-               : vk >= '0' && vk <= '9' ? XK_0 + (vk - '0') : NoSymbol;
+    KeySym sym = vk >= 112 && vk <= 135 ? XK_F1 + (vk - 112) : NoSymbol;  /* VK_F1..VK_F24 */
     Hot *k, key = { (Window)(uintptr_t)h, id, 0, 0, NULL };
     pthread_t th;
     if (mods & 1) key.mods |= Mod1Mask;
