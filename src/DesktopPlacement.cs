@@ -16,8 +16,8 @@ internal static class DesktopPlacement {
         foreach (Rectangle a in areas) {
             Rectangle i = Rectangle.Intersect(a, r);
             long overlap = (long)i.Width * i.Height;
-            long dx = Math.Max(0, Math.Max(a.Left - r.Right, r.Left - a.Right)), dy = Math.Max(0, Math.Max(a.Top - r.Bottom, r.Top - a.Bottom));
-            if (overlap > bestOverlap || overlap == bestOverlap && dx * dx + dy * dy < bestGap) { best = a; bestOverlap = overlap; bestGap = dx * dx + dy * dy; }
+            long dx = Math.Max(0, Math.Max(a.Left - r.Right, r.Left - a.Right)), dy = Math.Max(0, Math.Max(a.Top - r.Bottom, r.Top - a.Bottom)), gap = dx * dx + dy * dy;
+            if (overlap > bestOverlap || overlap == bestOverlap && gap < bestGap) { best = a; bestOverlap = overlap; bestGap = gap; }
         }
         return best;
     }

@@ -320,15 +320,11 @@ BOOL SetWindowPos(HWND h, HWND after, int x, int y, int cx, int cy, unsigned fla
     return status(end());
 }
 
+/* The normal rectangle is the window's rectangle, shown normally (1). */
 BOOL GetWindowPlacement(HWND h, PLACEMENT *p) {
-    Window t = enter(h);
-    int x, y, w, hh, ok;
-    if (!t) return 0;
-    ok = rect(t, &x, &y, &w, &hh);
-    if (!end() || !ok) return 0;
+    if (!GetWindowRect(h, &p->normal)) return 0;
     p->flags = 0; p->show = 1;
     p->min[0] = p->min[1] = p->max[0] = p->max[1] = -1;
-    p->normal.left = x; p->normal.top = y; p->normal.right = x + w; p->normal.bottom = y + hh;
     return 1;
 }
 
