@@ -78,9 +78,9 @@ internal sealed class DragMover : Form {
     }
     protected override void OnFormClosing(FormClosingEventArgs e) {
         dragging = false; Capture = false;
-        // A close that sets no result, for example from the system menu, is treated as a cancel
-        // and moves the window back.
-        if (DialogResult == DialogResult.None) {
+        // A close that sets no result, or the Cancel a modal close from the system menu or Alt+F4
+        // sets before this runs, is treated as a cancel and moves the window back.
+        if (DialogResult == DialogResult.None || DialogResult == DialogResult.Cancel) {
             try {
                 if (target.IsAlive) {
                     target.Move(original.X, original.Y); target.ReapplyCrop();
@@ -96,6 +96,9 @@ internal sealed class DragMover : Form {
             // result restores it.
             Point start = w.VisibleBounds.Location; w.Move(start.X + 60, start.Y + 40); m.OnFormClosing(new FormClosingEventArgs(CloseReason.UserClosing, false));
             if (w.VisibleBounds.Location != start || m.DialogResult != DialogResult.Cancel) throw new Exception("Move close rollback failed");
+            // A modal close from the system menu or Alt+F4 has already set Cancel when FormClosing runs.
+            w.Move(start.X + 60, start.Y + 40); m.OnFormClosing(new FormClosingEventArgs(CloseReason.UserClosing, false));
+            if (w.VisibleBounds.Location != start) throw new Exception("Modal close rollback failed");
         }
     }
     protected override void Dispose(bool disposing) { if (disposing && timer != null) { timer.Dispose(); timer = null;} base.Dispose(disposing); }

@@ -95,7 +95,7 @@ internal sealed class VideoSizer : Form {
         } catch (Exception ex) {
             Error = ex.Message;
             dragging = false;
-            // A result other than None makes OnFormClosing skip its rollback, so after a failure
+            // An Abort result makes OnFormClosing skip its rollback, so after a failure
             // the window keeps its last applied size.
             DialogResult = DialogResult.Abort;
             Close();
@@ -162,9 +162,9 @@ internal sealed class VideoSizer : Form {
     }
     protected override void OnFormClosing(FormClosingEventArgs e) {
         dragging = false; Capture = false;
-        // None means the form is closing some other way, such as Alt+F4. That is treated as cancel
-        // and rolled back.
-        if (DialogResult == DialogResult.None) {
+        // None, or the Cancel a modal close sets before this runs, means the form is closing some
+        // other way, such as Alt+F4. That is treated as cancel and rolled back.
+        if (DialogResult == DialogResult.None || DialogResult == DialogResult.Cancel) {
             try {
                 // IsAlive avoids restoring a window that has closed or whose handle was reused.
                 if (target.IsAlive) { target.Resize(original.Width, original.Height); target.Move(original.X, original.Y); }
@@ -188,6 +188,10 @@ internal sealed class VideoSizer : Form {
                     sizer.OnFormClosing(new FormClosingEventArgs(CloseReason.UserClosing, false));
                     if (target.Bounds != original || sizer.DialogResult != DialogResult.Cancel)
                         throw new Exception("Resize close rollback failed");
+                    // A modal close from the system menu or Alt+F4 has already set Cancel when FormClosing runs.
+                    target.Resize(500, 300); target.Move(original.X + 20, original.Y + 20);
+                    sizer.OnFormClosing(new FormClosingEventArgs(CloseReason.UserClosing, false));
+                    if (target.Bounds != original) throw new Exception("Modal close resize rollback failed");
                 }
             }
         }
