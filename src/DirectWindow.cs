@@ -50,9 +50,9 @@ internal sealed class DirectWindow : IDisposable {
             decorationChanged = true;
         }
         // The set results are ignored, so a window that rejects these still gets its crop.
-        int enabled2 = 1, none = -2;
-        DwmSetWindowAttribute(Handle, 2, ref enabled2, 4);
-        DwmSetWindowAttribute(Handle, 33, ref enabled2, 4);
+        int off = 1, none = -2;
+        DwmSetWindowAttribute(Handle, 2, ref off, 4);
+        DwmSetWindowAttribute(Handle, 33, ref off, 4);
         DwmSetWindowAttribute(Handle, 34, ref none, 4);
     }
     /// <summary>

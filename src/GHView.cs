@@ -164,8 +164,8 @@ class GHView : Form {
             // Modifiers 0x4006 are MOD_NOREPEAT | MOD_SHIFT | MOD_CONTROL, and keys 120..122 are
             // VK_F9..VK_F11. Ids 1..3 must match the WndProc switch and the unregister loop in
             // Dispose.
-            bool hotkey=RegisterHotKey(Handle,1,0x4006,120), recover=RegisterHotKey(Handle,2,0x4006,121), window=RegisterHotKey(Handle,3,0x4006,122);
-            if(!hotkey||!recover||!window) footer.Text="일부 단축키 사용 중 · 메뉴를 이용하세요";
+            bool through=RegisterHotKey(Handle,1,0x4006,120), video=RegisterHotKey(Handle,2,0x4006,121), panel=RegisterHotKey(Handle,3,0x4006,122);
+            if(!through||!video||!panel) footer.Text="일부 단축키 사용 중 · 메뉴를 이용하세요";
         };
         // shuttingDown is set first, so a pending region selection or wait dialog does not show
         // the controls again on a closing form.
@@ -263,7 +263,7 @@ class GHView : Form {
     /// DWM attribute 20 with value 1 requests a dark title bar. A failure is ignored and leaves the
     /// default frame.
     /// </summary>
-    void Prepare(Form d) { d.TopMost=true; d.StartPosition=FormStartPosition.CenterScreen; d.BackColor=Theme.Bg; d.ForeColor=Theme.Text; d.Font=Theme.Font(9); d.FormBorderStyle=FormBorderStyle.FixedDialog; d.MaximizeBox=d.MinimizeBox=false; d.ShowInTaskbar=false; d.Shown+=delegate { int rounded=1; DwmSetWindowAttribute(d.Handle,20,ref rounded,4); }; d.Icon=brand; }
+    void Prepare(Form d) { d.TopMost=true; d.StartPosition=FormStartPosition.CenterScreen; d.BackColor=Theme.Bg; d.ForeColor=Theme.Text; d.Font=Theme.Font(9); d.FormBorderStyle=FormBorderStyle.FixedDialog; d.MaximizeBox=d.MinimizeBox=false; d.ShowInTaskbar=false; d.Shown+=delegate { int dark=1; DwmSetWindowAttribute(d.Handle,20,ref dark,4); }; d.Icon=brand; }
     List<Item> FindPipWindows() {
         List<Item> found=new List<Item>();
         // The panel itself is skipped. Outside self-test only browser windows qualify. Returning

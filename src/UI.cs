@@ -10,8 +10,8 @@ internal class ActionButton : Control, IButtonControl
  public bool Primary;
  bool hover, pressed;
  public string Glyph;
- DialogResult dd;
- public DialogResult DialogResult { get { return dd; } set { dd = value; } }
+ DialogResult dialogResult;
+ public DialogResult DialogResult { get { return dialogResult; } set { dialogResult = value; } }
  public ActionButton()
  {
   BackColor = Theme.Bg; ForeColor = Theme.Text; Font = Theme.Font(9, true);
