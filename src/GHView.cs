@@ -461,7 +461,7 @@ class GHView : Form {
     /// </summary>
     void Snapshot(Bitmap b) { foreach(Control c in Controls) c.Invalidate(true); Application.DoEvents(); using(Graphics g=Graphics.FromImage(b)) g.CopyFromScreen(Location,Point.Empty,Size); }
     void Preview(string directory) {
-        previewMode=true; ShowInTaskbar=false; Directory.CreateDirectory(directory); Show(); Application.DoEvents(); IntPtr handle=Handle;
+        previewMode=true; ShowInTaskbar=false; Directory.CreateDirectory(directory); Show(); Application.DoEvents();
         using(Bitmap b=new Bitmap(Width,Height)) { Snapshot(b); b.Save(Path.Combine(directory,"GHView-preview.png")); }
         info.Text="[LIVE] 오늘의 영상 — YouTube - Chrome"; connectButton.Text="변경";
         regionButton.Enabled=moveButton.Enabled=sizeButton.Enabled=alpha.Enabled=pass.Enabled=gameButton.Enabled=true; updating=true; alpha.Value=72; updating=false; pass.Checked=true; footer.Text="●  클릭 통과 중"; footer.ForeColor=Theme.Accent;

@@ -278,7 +278,7 @@ internal static class VideoDetector
     if (ratio < 1.0 || ratio > 2.7) continue;
     // Scores by area, reduced by distance from a 16:9 ratio. For example, 1280x720 scores 921600,
     // while 960x720 (ratio 1.33) scores about 478500, so wide players win.
-    double area = r.Width * (double)r.Height / (1 + Math.Abs(ratio - 1.7777777777777777));
+    double area = r.Width * (double)r.Height / (1 + Math.Abs(ratio - 16.0 / 9));
     if (area > score) { best = r; score = area; }
    }
    if (!best.IsEmpty) return new VideoCandidate { Bounds = best, Detected = true, Reason = "영상 플레이어를 찾았어요" };
